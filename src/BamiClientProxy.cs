@@ -208,6 +208,45 @@ internal class BamiClientProxy : IBamiClient, IProxy
       mConnectionHandler.Free( released );
       GC.KeepAlive( this );
     }
+    public void BitmapDeleted( int ripId, int bitmapId )
+    {
+      int size = 9;
+      size += IntMarshaller.SizeOf( ripId );
+      size += IntMarshaller.SizeOf( bitmapId );
+      ByteStream toSend = mConnectionHandler.Allocate( size );
+      IntMarshaller.Encode( toSend.Writer, StubId, mConnectionHandler );
+      ByteMarshaller.Encode( toSend.Writer, mModuleId, mConnectionHandler );
+      IntMarshaller.Encode( toSend.Writer, (int)FunctionID.BAMICLIENT_BITMAPDELETED, mConnectionHandler );
+      IntMarshaller.Encode( toSend.Writer, ripId, mConnectionHandler );
+      IntMarshaller.Encode( toSend.Writer, bitmapId, mConnectionHandler );
+      ByteStream released = mConnectionHandler.Send( toSend, true );
+      mConnectionHandler.Free( released );
+      GC.KeepAlive( this );
+    }
+    public void EnableCloseOnCrash( bool enableCloseOnCrash )
+    {
+      int size = 9;
+      size += BoolMarshaller.SizeOf( enableCloseOnCrash );
+      ByteStream toSend = mConnectionHandler.Allocate( size );
+      IntMarshaller.Encode( toSend.Writer, StubId, mConnectionHandler );
+      ByteMarshaller.Encode( toSend.Writer, mModuleId, mConnectionHandler );
+      IntMarshaller.Encode( toSend.Writer, (int)FunctionID.BAMICLIENT_ENABLECLOSEONCRASH, mConnectionHandler );
+      BoolMarshaller.Encode( toSend.Writer, enableCloseOnCrash, mConnectionHandler );
+      ByteStream released = mConnectionHandler.Send( toSend, true );
+      mConnectionHandler.Free( released );
+      GC.KeepAlive( this );
+    }
+    public void FlushIPC()
+    {
+      int size = 9;
+      ByteStream toSend = mConnectionHandler.Allocate( size );
+      IntMarshaller.Encode( toSend.Writer, StubId, mConnectionHandler );
+      ByteMarshaller.Encode( toSend.Writer, mModuleId, mConnectionHandler );
+      IntMarshaller.Encode( toSend.Writer, (int)FunctionID.BAMICLIENT_FLUSHIPC, mConnectionHandler );
+      ByteStream released = mConnectionHandler.Send( toSend, true );
+      mConnectionHandler.Free( released );
+      GC.KeepAlive( this );
+    }
     
     private readonly ConnectionHandler mConnectionHandler;
     private readonly IInterfaceBrokers mBrokers;

@@ -142,6 +142,36 @@ internal class BamiClientStub : IStub
       
         break;
       }
+      case FunctionID.BAMICLIENT_BITMAPDELETED :
+      {
+        int ripId = IntMarshaller.Decode( data.Reader, ch );
+        int bitmapId = IntMarshaller.Decode( data.Reader, ch );
+        ch.Free( data );
+        Instance.BitmapDeleted( ripId, bitmapId );
+        int size = 0;
+        returnStream = ch.Allocate( size );
+      
+        break;
+      }
+      case FunctionID.BAMICLIENT_ENABLECLOSEONCRASH :
+      {
+        bool enableCloseOnCrash = BoolMarshaller.Decode( data.Reader, ch );
+        ch.Free( data );
+        Instance.EnableCloseOnCrash( enableCloseOnCrash );
+        int size = 0;
+        returnStream = ch.Allocate( size );
+      
+        break;
+      }
+      case FunctionID.BAMICLIENT_FLUSHIPC :
+      {
+        ch.Free( data );
+        Instance.FlushIPC();
+        int size = 0;
+        returnStream = ch.Allocate( size );
+      
+        break;
+      }
       default :
       {
         // An unknown function id is fatal, because the rest of the stream cannot be interpreted.

@@ -5,7 +5,7 @@ namespace Ixvera.IFace.Bami
   /// Callbacks the bitmap manager invokes on a registered rip unit. BamiClientProxy and
   /// BamiClientStub carry them across the process boundary.
   /// </summary>
-  public interface IBamiClient
+  public partial interface IBamiClient
   {
     void SetBitmapPersistency( int bitmapId, string ripUnitId );
     void SetBitmapsPersistency( List<BitmapIdData> ids );

@@ -86,7 +86,7 @@ public interface IBamiSession {
 }
 
 /// This interface is used to inform the client that something desired by him/her has happened.
-public interface IBamiClient {
+public partial interface IBamiClient {
     /// <summary>
     /// Releases all C++ references to this object.
     /// </summary>
@@ -131,5 +131,7 @@ public interface IBamiBroker {
     IStub MakeBamiClientStub(object key, int id, ConnectionHandler ch, IInterfaceBrokers brokers, IBamiClient instance);
     IProxy MakeBamiClientProxy(int stubId, ConnectionHandler ch, IInterfaceBrokers brokers);
     IBamiClient GetBamiClientInstance(IStub stub);
+    IStub MakeBamiSessionStub(object key, int id, ConnectionHandler ch, IInterfaceBrokers brokers, IBamiSession instance);
+    IProxy MakeBamiSessionProxy(int stubId, ConnectionHandler ch, IInterfaceBrokers brokers);
 }
 }
