@@ -84,8 +84,9 @@ static class Program
     var sessionProxy = (IBamiSession)ripEnd.GetOrCreateProxy( sessionStub.Id, ( stubId, ch ) => brokers.Bami.MakeBamiSessionProxy( stubId, ch, brokers ) );
 
     // The RIP's client is handed across as its stub id and becomes a proxy on the BAMI end.
-    ByteStream handOver = ripEnd.Allocate( BamiClientMarshaller.SizeOf( null ) );
-    BamiClientMarshaller.Encode( handOver.Writer, new RipClient(), ripEnd, brokers );
+    var client = new RipClient();
+    ByteStream handOver = ripEnd.Allocate( BamiClientMarshaller.SizeOf( client ) );
+    BamiClientMarshaller.Encode( handOver.Writer, client, ripEnd, brokers );
     handOver.Reader.BaseStream.Position = 0;
     IBamiClient clientProxy = BamiClientMarshaller.Decode( handOver.Reader, bamiEnd, brokers );
 
