@@ -80,9 +80,8 @@ internal class BamiSessionProxy: IBamiSession, IProxy {
             ByteStream msg = mConnectionHandler.Allocate(13);
             IntMarshaller.Encode(msg.Writer, StubId, mConnectionHandler);
             ByteMarshaller.Encode(msg.Writer, mModuleId, mConnectionHandler);
-            // Method id 3 is the stub's reference-removal call; the stub subtracts the count that
-            // follows.
-            IntMarshaller.Encode(msg.Writer, 3, mConnectionHandler); // methodId
+            // The stub subtracts the count that follows.
+            IntMarshaller.Encode(msg.Writer, (int)FunctionID.BAMISESSION__REMOVE_REF, mConnectionHandler);
             IntMarshaller.Encode(msg.Writer, mReferenceCount, mConnectionHandler);
             // Waits for the reply even though it carries no data, so the stub has processed the
             // release before the proxy is dropped from the table.
@@ -109,7 +108,7 @@ internal class BamiSessionProxy: IBamiSession, IProxy {
         ByteStream msg = mConnectionHandler.Allocate(length);
         IntMarshaller.Encode(msg.Writer, StubId, mConnectionHandler);
         ByteMarshaller.Encode(msg.Writer, mModuleId, mConnectionHandler);
-        IntMarshaller.Encode(msg.Writer, 4, mConnectionHandler); // methodId
+        IntMarshaller.Encode(msg.Writer, (int)FunctionID.BAMISESSION_UNREGISTERCLIENT, mConnectionHandler);
         ByteStream result = mConnectionHandler.Send(msg, true); // waiting for the result
         mConnectionHandler.Free(result);
         // Keeps the proxy reachable until the reply is back, so the finalizer cannot send a
@@ -128,7 +127,7 @@ internal class BamiSessionProxy: IBamiSession, IProxy {
         ByteStream msg = mConnectionHandler.Allocate(length);
         IntMarshaller.Encode(msg.Writer, StubId, mConnectionHandler);
         ByteMarshaller.Encode(msg.Writer, mModuleId, mConnectionHandler);
-        IntMarshaller.Encode(msg.Writer, 5, mConnectionHandler); // methodId
+        IntMarshaller.Encode(msg.Writer, (int)FunctionID.BAMISESSION_BITMAPCREATED, mConnectionHandler);
         IntMarshaller.Encode(msg.Writer, bitmapId, mConnectionHandler);
         StringMarshaller.Encode(msg.Writer, ripUnitId, mConnectionHandler);
         ByteStream result = mConnectionHandler.Send(msg, true); // waiting for the result
@@ -146,7 +145,7 @@ internal class BamiSessionProxy: IBamiSession, IProxy {
         ByteStream msg = mConnectionHandler.Allocate(length);
         IntMarshaller.Encode(msg.Writer, StubId, mConnectionHandler);
         ByteMarshaller.Encode(msg.Writer, mModuleId, mConnectionHandler);
-        IntMarshaller.Encode(msg.Writer, 6, mConnectionHandler); // methodId
+        IntMarshaller.Encode(msg.Writer, (int)FunctionID.BAMISESSION_BITMAPSRECOVERED, mConnectionHandler);
         BitmapListMarshaller.Encode(msg.Writer, ids, mConnectionHandler, mBrokers);
         BoolMarshaller.Encode(msg.Writer, allBitmapsRecovered, mConnectionHandler);
         ByteStream result = mConnectionHandler.Send(msg, true); // waiting for the result
@@ -161,7 +160,7 @@ internal class BamiSessionProxy: IBamiSession, IProxy {
         ByteStream msg = mConnectionHandler.Allocate(length);
         IntMarshaller.Encode(msg.Writer, StubId, mConnectionHandler);
         ByteMarshaller.Encode(msg.Writer, mModuleId, mConnectionHandler);
-        IntMarshaller.Encode(msg.Writer, 7, mConnectionHandler); // methodId
+        IntMarshaller.Encode(msg.Writer, (int)FunctionID.BAMISESSION_BITMAPDELETED, mConnectionHandler);
         IntMarshaller.Encode(msg.Writer, bitmapId, mConnectionHandler);
         StringMarshaller.Encode(msg.Writer, ripUnitId, mConnectionHandler);
         ByteStream result = mConnectionHandler.Send(msg, true); // waiting for the result
@@ -175,7 +174,7 @@ internal class BamiSessionProxy: IBamiSession, IProxy {
         ByteStream msg = mConnectionHandler.Allocate(length);
         IntMarshaller.Encode(msg.Writer, StubId, mConnectionHandler);
         ByteMarshaller.Encode(msg.Writer, mModuleId, mConnectionHandler);
-        IntMarshaller.Encode(msg.Writer, 8, mConnectionHandler); // methodId
+        IntMarshaller.Encode(msg.Writer, (int)FunctionID.BAMISESSION_BITMAPSDELETED, mConnectionHandler);
         BitmapListMarshaller.Encode(msg.Writer, ids, mConnectionHandler, mBrokers);
         ByteStream result = mConnectionHandler.Send(msg, true); // waiting for the result
         mConnectionHandler.Free(result);
@@ -189,7 +188,7 @@ internal class BamiSessionProxy: IBamiSession, IProxy {
         ByteStream msg = mConnectionHandler.Allocate(length);
         IntMarshaller.Encode(msg.Writer, StubId, mConnectionHandler);
         ByteMarshaller.Encode(msg.Writer, mModuleId, mConnectionHandler);
-        IntMarshaller.Encode(msg.Writer, 9, mConnectionHandler); // methodId
+        IntMarshaller.Encode(msg.Writer, (int)FunctionID.BAMISESSION_ATTACHTOREMOTEBITMAP, mConnectionHandler);
         IntMarshaller.Encode(msg.Writer, bitmapId, mConnectionHandler);
         StringMarshaller.Encode(msg.Writer, ripUnitId, mConnectionHandler);
         ByteStream result = mConnectionHandler.Send(msg, true); // waiting for the result
@@ -216,7 +215,7 @@ internal class BamiSessionProxy: IBamiSession, IProxy {
         ByteStream msg = mConnectionHandler.Allocate(length);
         IntMarshaller.Encode(msg.Writer, StubId, mConnectionHandler);
         ByteMarshaller.Encode(msg.Writer, mModuleId, mConnectionHandler);
-        IntMarshaller.Encode(msg.Writer, 10, mConnectionHandler); // methodId
+        IntMarshaller.Encode(msg.Writer, (int)FunctionID.BAMISESSION_OPENREMOTEBITMAP, mConnectionHandler);
         IntMarshaller.Encode(msg.Writer, bitmapId, mConnectionHandler);
         StringMarshaller.Encode(msg.Writer, ripUnitId, mConnectionHandler);
         OpenModeMarshaller.Encode(msg.Writer, openMode, mConnectionHandler);
@@ -235,7 +234,7 @@ internal class BamiSessionProxy: IBamiSession, IProxy {
         ByteStream msg = mConnectionHandler.Allocate(length);
         IntMarshaller.Encode(msg.Writer, StubId, mConnectionHandler);
         ByteMarshaller.Encode(msg.Writer, mModuleId, mConnectionHandler);
-        IntMarshaller.Encode(msg.Writer, 11, mConnectionHandler); // methodId
+        IntMarshaller.Encode(msg.Writer, (int)FunctionID.BAMISESSION_CLOSEREMOTEBITMAP, mConnectionHandler);
         IntMarshaller.Encode(msg.Writer, bitmapId, mConnectionHandler);
         StringMarshaller.Encode(msg.Writer, ripUnitId, mConnectionHandler);
         ByteStream result = mConnectionHandler.Send(msg, true); // waiting for the result
@@ -250,7 +249,7 @@ internal class BamiSessionProxy: IBamiSession, IProxy {
         ByteStream msg = mConnectionHandler.Allocate(length);
         IntMarshaller.Encode(msg.Writer, StubId, mConnectionHandler);
         ByteMarshaller.Encode(msg.Writer, mModuleId, mConnectionHandler);
-        IntMarshaller.Encode(msg.Writer, 12, mConnectionHandler); // methodId
+        IntMarshaller.Encode(msg.Writer, (int)FunctionID.BAMISESSION_RELEASEREMOTEBITMAP, mConnectionHandler);
         IntMarshaller.Encode(msg.Writer, bitmapId, mConnectionHandler);
         StringMarshaller.Encode(msg.Writer, ripUnitId, mConnectionHandler);
         ByteStream result = mConnectionHandler.Send(msg, true); // waiting for the result
@@ -267,7 +266,7 @@ internal class BamiSessionProxy: IBamiSession, IProxy {
         ByteStream msg = mConnectionHandler.Allocate(length);
         IntMarshaller.Encode(msg.Writer, StubId, mConnectionHandler);
         ByteMarshaller.Encode(msg.Writer, mModuleId, mConnectionHandler);
-        IntMarshaller.Encode(msg.Writer, 13, mConnectionHandler); // methodId
+        IntMarshaller.Encode(msg.Writer, (int)FunctionID.BAMISESSION_GETREMOTEFILEPATH, mConnectionHandler);
         StringMarshaller.Encode(msg.Writer, ripUnitId, mConnectionHandler);
         ByteStream result = mConnectionHandler.Send(msg, true); // waiting for the result
         Dus.Assert(result != null, "The connection was lost unexpectedly during method call but 'BamiSession.GetRemoteFilePath' has a return value or out params!");
