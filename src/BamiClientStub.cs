@@ -57,8 +57,7 @@ internal class BamiClientStub : IStub
         // after this point.
         ch.Free( data );
         Instance.SetBitmapPersistency( bitmapId, ripUnitId );
-        int size = 0;
-        returnStream = ch.Allocate( size );
+        returnStream = ch.Allocate( 0 );
       
         break;
       }
@@ -67,8 +66,7 @@ internal class BamiClientStub : IStub
         List<BitmapIdData> ids = BitmapListMarshaller.Decode( data.Reader, ch, mBrokers );
         ch.Free( data );
         Instance.SetBitmapsPersistency( ids );
-        int size = 0;
-        returnStream = ch.Allocate( size );
+        returnStream = ch.Allocate( 0 );
       
         break;
       }
@@ -78,8 +76,7 @@ internal class BamiClientStub : IStub
         string ripUnitId = StringMarshaller.Decode( data.Reader, ch );
         ch.Free( data );
         Instance.ClearBitmapPersistency( bitmapId, ripUnitId );
-        int size = 0;
-        returnStream = ch.Allocate( size );
+        returnStream = ch.Allocate( 0 );
       
         break;
       }
@@ -88,8 +85,7 @@ internal class BamiClientStub : IStub
         List<BitmapIdData> ids = BitmapListMarshaller.Decode( data.Reader, ch, mBrokers );
         ch.Free( data );
         Instance.ClearBitmapsPersistency( ids );
-        int size = 0;
-        returnStream = ch.Allocate( size );
+        returnStream = ch.Allocate( 0 );
       
         break;
       }
@@ -126,8 +122,7 @@ internal class BamiClientStub : IStub
         string ripUnitId = StringMarshaller.Decode( data.Reader, ch );
         ch.Free( data );
         Instance.CloseBitmap( bitmapId, ripUnitId );
-        int size = 0;
-        returnStream = ch.Allocate( size );
+        returnStream = ch.Allocate( 0 );
       
         break;
       }
@@ -137,8 +132,7 @@ internal class BamiClientStub : IStub
         string ripUnitId = StringMarshaller.Decode( data.Reader, ch );
         ch.Free( data );
         Instance.ReleaseBitmap( bitmapId, ripUnitId );
-        int size = 0;
-        returnStream = ch.Allocate( size );
+        returnStream = ch.Allocate( 0 );
       
         break;
       }
@@ -148,8 +142,7 @@ internal class BamiClientStub : IStub
         int bitmapId = IntMarshaller.Decode( data.Reader, ch );
         ch.Free( data );
         Instance.BitmapDeleted( ripId, bitmapId );
-        int size = 0;
-        returnStream = ch.Allocate( size );
+        returnStream = ch.Allocate( 0 );
       
         break;
       }
@@ -158,8 +151,7 @@ internal class BamiClientStub : IStub
         bool enableCloseOnCrash = BoolMarshaller.Decode( data.Reader, ch );
         ch.Free( data );
         Instance.EnableCloseOnCrash( enableCloseOnCrash );
-        int size = 0;
-        returnStream = ch.Allocate( size );
+        returnStream = ch.Allocate( 0 );
       
         break;
       }
@@ -167,8 +159,7 @@ internal class BamiClientStub : IStub
       {
         ch.Free( data );
         Instance.FlushIPC();
-        int size = 0;
-        returnStream = ch.Allocate( size );
+        returnStream = ch.Allocate( 0 );
       
         break;
       }

@@ -48,8 +48,7 @@ internal class BamiSessionStub : IStub {
         // The module id is read only to move past it; routing is decided by the method id.
         Ixvera.Proglibs.Ipc2.ByteMarshaller.Decode(data.Reader, ch); // moduleId
         int function = Ixvera.Proglibs.Ipc2.IntMarshaller.Decode(data.Reader, ch);
-        FunctionID methodId = (FunctionID) function;
-        switch (methodId) {
+        switch ((FunctionID) function) {
         // The count is how many proxy handles were released at once, not always one.
         case FunctionID.BAMISESSION__REMOVE_REF: { // _RemoveRef (IXVERA::Proglibs::Ipc2::Void)
             int count = IntMarshaller.Decode(data.Reader, ch);
@@ -63,8 +62,7 @@ internal class BamiSessionStub : IStub {
         case FunctionID.BAMISESSION_UNREGISTERCLIENT: { // UnregisterClient (IXVERA::Proglibs::Ipc2::Void)
             ch.Free(data);
             Instance.UnregisterClient();
-            int length=0;
-            returnValue = ch.Allocate(length);
+            returnValue = ch.Allocate(0);
             break;
         }
         case FunctionID.BAMISESSION_BITMAPCREATED: { // BitmapCreated (IXVERA::Proglibs::Ipc2::Void)
@@ -72,8 +70,7 @@ internal class BamiSessionStub : IStub {
             string ripUnitId = StringMarshaller.Decode(data.Reader, ch);
             ch.Free(data);
             Instance.BitmapCreated(bitmapId, ripUnitId);
-            int length=0;
-            returnValue = ch.Allocate(length);
+            returnValue = ch.Allocate(0);
             break;
         }
         case FunctionID.BAMISESSION_BITMAPSRECOVERED: { // BitmapsRecovered (IXVERA::Proglibs::Ipc2::Void)
@@ -81,8 +78,7 @@ internal class BamiSessionStub : IStub {
             Boolean allBitmapsRecovered = BoolMarshaller.Decode(data.Reader, ch);
             ch.Free(data);
             Instance.BitmapsRecovered(ids, allBitmapsRecovered);
-            int length=0;
-            returnValue = ch.Allocate(length);
+            returnValue = ch.Allocate(0);
             break;
         }
         case FunctionID.BAMISESSION_BITMAPDELETED: { // BitmapDeleted (IXVERA::Proglibs::Ipc2::Void)
@@ -90,16 +86,14 @@ internal class BamiSessionStub : IStub {
             string ripUnitId = StringMarshaller.Decode(data.Reader, ch);
             ch.Free(data);
             Instance.BitmapDeleted(bitmapId, ripUnitId);
-            int length=0;
-            returnValue = ch.Allocate(length);
+            returnValue = ch.Allocate(0);
             break;
         }
         case FunctionID.BAMISESSION_BITMAPSDELETED: { // BitmapsDeleted (IXVERA::Proglibs::Ipc2::Void)
             System.Collections.Generic.List<BitmapIdData> ids = BitmapListMarshaller.Decode(data.Reader, ch, mBrokers);
             ch.Free(data);
             Instance.BitmapsDeleted(ids);
-            int length=0;
-            returnValue = ch.Allocate(length);
+            returnValue = ch.Allocate(0);
             break;
         }
         case FunctionID.BAMISESSION_ATTACHTOREMOTEBITMAP: { // AttachToRemoteBitmap (IXVERA.IFace.Bmmi.BitmapInfo)
@@ -132,8 +126,7 @@ internal class BamiSessionStub : IStub {
             string ripUnitId = StringMarshaller.Decode(data.Reader, ch);
             ch.Free(data);
             Instance.CloseRemoteBitmap(bitmapId, ripUnitId);
-            int length=0;
-            returnValue = ch.Allocate(length);
+            returnValue = ch.Allocate(0);
             break;
         }
         case FunctionID.BAMISESSION_RELEASEREMOTEBITMAP: { // ReleaseRemoteBitmap (IXVERA::Proglibs::Ipc2::Void)
@@ -141,8 +134,7 @@ internal class BamiSessionStub : IStub {
             string ripUnitId = StringMarshaller.Decode(data.Reader, ch);
             ch.Free(data);
             Instance.ReleaseRemoteBitmap(bitmapId, ripUnitId);
-            int length=0;
-            returnValue = ch.Allocate(length);
+            returnValue = ch.Allocate(0);
             break;
         }
         case FunctionID.BAMISESSION_GETREMOTEFILEPATH: { // GetRemoteFilePath (IXVERA::String)
