@@ -43,7 +43,6 @@ public class BitmapIdData
   
   public static bool operator == ( BitmapIdData lhs, BitmapIdData rhs )
   {
-    bool equal = true;
     // This also handles the case where both sides are null.
     if( ReferenceEquals( lhs, rhs ))
     {
@@ -53,8 +52,7 @@ public class BitmapIdData
     {
       return false;
     }
-    return equal && 
-      lhs.RipUnitId == rhs.RipUnitId &&
+    return lhs.RipUnitId == rhs.RipUnitId &&
       lhs.BitmapId == rhs.BitmapId;
   }
   public static bool operator != ( BitmapIdData lhs, BitmapIdData rhs )
@@ -68,7 +66,7 @@ public class BitmapIdData
     if( RipUnitId != null )
     {
       strbuf.Append( "; ripUnitId=" );
-      strbuf.Append( RipUnitId.ToString() );
+      strbuf.Append( RipUnitId );
     }
     else
     {
